@@ -72,18 +72,18 @@ namespace UMS.Data.Controllers
                 // Otherwise the URLs from the database are kept.
                 if (item.UmsAppNews && item.Id != 0)
                 {
-                    // Picture files sit one folder above the private bin path, in
-                    // App\NewsPictures. For id 42 the check is
-                    // umsPath\..\App\NewsPictures\42-Large.jpg, and the returned URL is
+                    // Picture files sit one folder above the app's base directory, in
+                    // App/NewsPictures. For id 42 the check is
+                    // umsPath/../App/NewsPictures/42-Large.jpg, and the returned URL is
                     // urlPathToNewsPictures + "42-Large.jpg".
-                    var umsPath = AppDomain.CurrentDomain.SetupInformation.PrivateBinPath;
-                    if (File.Exists(string.Format("{0}\\..\\App\\NewsPictures\\{1}-Large.jpg", umsPath, item.Id)))
+                    var umsPath = AppDomain.CurrentDomain.BaseDirectory;
+                    if (File.Exists(Path.Combine(umsPath, "..", "App", "NewsPictures", item.Id + "-Large.jpg")))
                     {
                         item.LargePictureUrl = string.Format("{0}{1}-Large.jpg", urlPathToNewsPictures, item.Id);
                     }
                     // Each size is replaced on its own. A missing small file keeps the database
                     // ImageURL even when a large file was found.
-                    if (File.Exists(string.Format("{0}\\..\\App\\NewsPictures\\{1}-Small.jpg", umsPath, item.Id)))
+                    if (File.Exists(Path.Combine(umsPath, "..", "App", "NewsPictures", item.Id + "-Small.jpg")))
                     {
                         item.ImageUrl = string.Format("{0}{1}-Small.jpg", urlPathToNewsPictures, item.Id);
                     }

@@ -48,15 +48,15 @@ SELECT * FROM SchoolInfo_Educations where Published = 1
             {
                 Description = dataTable.Rows[0]["Description"].ToString()
             };
-            // Picture files are looked up one folder above the private bin path, in
-            // App\InfoPictures. The URL is built from the caller's base path and the same file
+            // Picture files are looked up one folder above the app's base directory, in
+            // App/InfoPictures. The URL is built from the caller's base path and the same file
             // name.
-            var umsPath = AppDomain.CurrentDomain.SetupInformation.PrivateBinPath;
-            if (File.Exists(umsPath + "\\..\\App\\InfoPictures\\history_Small.jpg"))
+            var umsPath = AppDomain.CurrentDomain.BaseDirectory;
+            if (File.Exists(Path.Combine(umsPath, "..", "App", "InfoPictures", "history_Small.jpg")))
             {
                 historyItem.ImageUrlSmall = picturePath + "history_Small.jpg";
             }
-            if (File.Exists(umsPath + "\\..\\App\\InfoPictures\\history_Large.jpg"))
+            if (File.Exists(Path.Combine(umsPath, "..", "App", "InfoPictures", "history_Large.jpg")))
             {
                 historyItem.ImageUrlLarge = picturePath + "history_Large.jpg";
             }
@@ -85,14 +85,14 @@ SELECT * FROM SchoolInfo_Educations where Published = 1
                 var id = (int) row["ID"];
                 if (id != 0)
                 {
-                    var umsPath = AppDomain.CurrentDomain.SetupInformation.PrivateBinPath;
+                    var umsPath = AppDomain.CurrentDomain.BaseDirectory;
                     // The "d" prefix keeps department pictures apart from education pictures with
                     // the same id. Id 7 gives d7_Small.jpg here and e7_Small.jpg for an education.
-                    if (File.Exists(umsPath + "\\..\\App\\InfoPictures\\d" + id + "_Small.jpg"))
+                    if (File.Exists(Path.Combine(umsPath, "..", "App", "InfoPictures", "d" + id + "_Small.jpg")))
                     {
                         departmentItem.ImageUrlSmall = urlPathToInfoPictures + "d" + id + "_Small.jpg";
                     }
-                    if (File.Exists(umsPath + "\\..\\App\\InfoPictures\\d" + id + "_Large.jpg"))
+                    if (File.Exists(Path.Combine(umsPath, "..", "App", "InfoPictures", "d" + id + "_Large.jpg")))
                     {
                         departmentItem.ImageUrlLarge = urlPathToInfoPictures + "d" + id + "_Large.jpg";
                     }
@@ -118,14 +118,14 @@ SELECT * FROM SchoolInfo_Educations where Published = 1
                 var id = (int)row["ID"];
                 if (id != 0)
                 {
-                    var umsPath = AppDomain.CurrentDomain.SetupInformation.PrivateBinPath;
+                    var umsPath = AppDomain.CurrentDomain.BaseDirectory;
                     // Each size is set only when its file exists. An education may end up with one
                     // picture URL, both or neither.
-                    if (File.Exists(umsPath + "\\..\\App\\InfoPictures\\e" + id + "_Small.jpg"))
+                    if (File.Exists(Path.Combine(umsPath, "..", "App", "InfoPictures", "e" + id + "_Small.jpg")))
                     {
                         educationItem.ImageUrlSmall = urlPathToInfoPictures + "e" + id + "_Small.jpg";
                     }
-                    if (File.Exists(umsPath + "\\..\\App\\InfoPictures\\e" + id + "_Large.jpg"))
+                    if (File.Exists(Path.Combine(umsPath, "..", "App", "InfoPictures", "e" + id + "_Large.jpg")))
                     {
                         educationItem.ImageUrlLarge = urlPathToInfoPictures + "e" + id + "_Large.jpg";
                     }
