@@ -144,10 +144,9 @@ namespace UMS.Data.Controllers.Absence
             // differ, and each such row yields its own log line.
             var studentInfoMap = GetStudentsInfo(studentSli).GroupBy(x => x.sli_id).ToDictionary(x => x.Key, x => x.ToList());
 
-            // The dictionary indexer throws KeyNotFoundException for any log entry whose student
-            // was filtered out by GetStudentsInfo. That happens, for example, when the student has
-            // no mobile number.
-            return logEntries.SelectMany(logEntry => studentInfoMap[logEntry.sli_id].Select(s => new SmsLogEntry
+            // A log entry whose student was filtered out by GetStudentsInfo, for example because
+            // the student has no mobile number, comes back with student null.
+            return logEntries.SelectMany(logEntry => studentInfoMap.GetValueOrDefault(logEntry.sli_id, new List<StudentInfo> { null }).Select(s => new SmsLogEntry
             {
                 date = logEntry.SentDate,
                 EntryID = (AbsenceWarningReportEntryID)logEntry.EntryId,

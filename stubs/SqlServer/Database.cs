@@ -48,6 +48,8 @@ namespace SqlServerStandIn
             connection.CreateFunction("isnumeric", (object v) => v is long || v is double || (v is string && double.TryParse((string)v, NumberStyles.Any, CultureInfo.InvariantCulture, out _)) ? 1 : 0);
             connection.CreateFunction("tsql_convert", (string type, object v) => Convert(type, v, 0));
             connection.CreateFunction("tsql_convert", (string type, object v, long style) => Convert(type, v, style));
+            connection.CreateFunction("tsql_datediff", (string part, string from, string to) => DateDiff(part, (DateTime)ToClr(from, Kind.DateTime), (DateTime)ToClr(to, Kind.DateTime)));
+            connection.CreateFunction("tsql_dateadd", (string part, long n, string date) => Canon(DateAdd(part, n, (DateTime)ToClr(date, Kind.DateTime))));
         }
 
         public static string Canon(DateTime value)
@@ -72,9 +74,32 @@ namespace SqlServerStandIn
             if (value is string && (kind == Kind.DateTime || kind == Kind.DateTimeOffset))
             {
                 var text = (string)value;
-                return Canon(style == 105 ? DateTime.ParseExact(text, "dd-MM-yyyy HH:mm:ss", CultureInfo.InvariantCulture) : DateTime.Parse(text, CultureInfo.InvariantCulture));
+                var date = style == 105 ? DateTime.ParseExact(text, "dd-MM-yyyy HH:mm:ss", CultureInfo.InvariantCulture) : (DateTime)ToClr(text, Kind.DateTime);
+                return Canon(type.Equals("date", StringComparison.OrdinalIgnoreCase) ? date.Date : date);
             }
             return value == null ? null : ToStored(ToClr(value, kind));
+        }
+
+        private static long DateDiff(string part, DateTime from, DateTime to)
+        {
+            if (part.Equals("day", StringComparison.OrdinalIgnoreCase))
+                return (to.Date - from.Date).Days;
+            throw new NotSupportedException("DateDiff(" + part + ")");
+        }
+
+        private static DateTime DateAdd(string part, long n, DateTime date)
+        {
+            switch (part.ToLowerInvariant())
+            {
+                case "day":
+                    return date.AddDays(n);
+                case "hour":
+                    return date.AddHours(n);
+                case "minute":
+                    return date.AddMinutes(n);
+                default:
+                    throw new NotSupportedException("DateAdd(" + part + ")");
+            }
         }
 
         public static Kind KindOf(string declared)
@@ -313,7 +338,7 @@ namespace SqlServerStandIn
 
         /// <summary>
         /// T-SQL to SQLite: Top n becomes a Limit at the end of its Select, IsNull becomes ifnull,
-        /// Convert(type, …) a function, and in Create Table the identity and (max) forms go.
+        /// Convert, DateDiff and DateAdd functions whose first argument is a string, and in Create Table the identity and (max) forms go.
         /// </summary>
         private static string Translate(List<string> tokens)
         {
@@ -340,9 +365,9 @@ namespace SqlServerStandIn
                 }
                 if (upper == "ISNULL" && i + 1 < tokens.Count && tokens[i + 1] == "(")
                     t = "ifnull";
-                else if (upper == "CONVERT" && i + 3 < tokens.Count && tokens[i + 3] == ",")
+                else if ((upper == "CONVERT" || upper == "DATEDIFF" || upper == "DATEADD") && i + 3 < tokens.Count && tokens[i + 3] == ",")
                 {
-                    output.Add("tsql_convert ( '" + tokens[i + 2] + "' ,");
+                    output.Add("tsql_" + upper.ToLowerInvariant() + " ( '" + tokens[i + 2] + "' ,");
                     depth++;
                     i += 3;
                     continue;
