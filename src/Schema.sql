@@ -163,3 +163,32 @@ CREATE TABLE Absence_Reports_SMSLog (
     EntryType int NOT NULL,
     EntryID int NOT NULL
 );
+
+CREATE TABLE RSSFeedsDownloads (
+    ID int IDENTITY(1,1) PRIMARY KEY,
+    FeedURL nvarchar(500) NOT NULL,
+    Description nvarchar(200) NULL,
+    DaysBack int NULL,
+    AccessToken nvarchar(200) NULL
+);
+
+-- The feeds that each user follows.
+CREATE TABLE RSSFeedsSubscriptions (
+    UserName nvarchar(100) NOT NULL,
+    RSSFeedsDownloads_ID int NOT NULL,
+    PRIMARY KEY (UserName, RSSFeedsDownloads_ID)
+);
+
+-- Items of the feeds, and the app's own news (UMSAppNews = 1, with no feed).
+CREATE TABLE NewsItems (
+    ID int IDENTITY(1,1) PRIMARY KEY,
+    RSSFeedsDownloads_ID int NULL,
+    UMSAppNews bit NOT NULL,
+    Title nvarchar(500) NULL,
+    Description nvarchar(max) NULL,
+    Link nvarchar(500) NULL,
+    ImageURL nvarchar(500) NULL,
+    LargePictureURL nvarchar(500) NULL,
+    PublishStartDate datetime NOT NULL,
+    PublishEndDate datetime NULL
+);

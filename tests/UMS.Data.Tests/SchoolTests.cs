@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using Microsoft.Data.SqlClient;
 using UMS.Data.Controllers;
@@ -44,13 +45,26 @@ namespace UMS.Data.Tests
 Insert Into SchoolInfo_History (Description, Published) Values ('Old', 0), ('Founded 1901', 1);
 Insert Into SchoolInfo_Departments (Name, City, Published) Values ('North', 'Aarhus', 1), ('Closed', 'Vejle', 0);
 Insert Into SchoolInfo_Educations (Name, Headline, ParentId, Published) Values ('Hidden', 'x', 0, 0), ('Smith', 'Metal', 7, 1)");
-            using (var connection = db.Open())
+            var folder = Path.Combine(AppContext.BaseDirectory, "..", "App", "InfoPictures");
+            Directory.CreateDirectory(folder);
+            foreach (var picture in new[] { "history_Small.jpg", "d1_Large.jpg", "e2_Small.jpg" })
+                File.WriteAllText(Path.Combine(folder, picture), "");
+            try
             {
-                var info = SchoolInformation.GetSchoolInformation(connection, "/info/");
-                Assert.Equal("Founded 1901", info.History.Description);
-                Assert.Equal("Aarhus", info.Departments.Single().City);
-                var education = info.Educations.Single();
-                Assert.Equal(new object[] { 2, "Smith", "Metal", 7 }, new object[] { education.Id, education.Name, education.Headline, education.ParentId });
+                using (var connection = db.Open())
+                {
+                    var info = SchoolInformation.GetSchoolInformation(connection, "/info/");
+                    Assert.Equal(new[] { "Founded 1901", "/info/history_Small.jpg", null }, new[] { info.History.Description, info.History.ImageUrlSmall, info.History.ImageUrlLarge });
+                    var department = info.Departments.Single();
+                    Assert.Equal(new[] { "Aarhus", null, "/info/d1_Large.jpg" }, new[] { department.City, department.ImageUrlSmall, department.ImageUrlLarge });
+                    var education = info.Educations.Single();
+                    Assert.Equal(new object[] { 2, "Smith", "Metal", 7, "/info/e2_Small.jpg", null },
+                        new object[] { education.Id, education.Name, education.Headline, education.ParentId, education.ImageUrlSmall, education.ImageUrlLarge });
+                }
+            }
+            finally
+            {
+                Directory.Delete(folder, true);
             }
         }
     }
