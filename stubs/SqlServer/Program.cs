@@ -1,3 +1,4 @@
+// Console start of the SQL Server stand-in (TdsServer.cs), for the example and for manual use.
 using System;
 using System.Linq;
 using System.Threading;
