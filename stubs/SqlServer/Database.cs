@@ -155,9 +155,9 @@ namespace SqlServerStandIn
                 case Kind.DateTime:
                     return DateTime.Parse(Instant(text), CultureInfo.InvariantCulture);
                 case Kind.DateTimeOffset:
-                    var utc = DateTime.Parse(Instant(text), CultureInfo.InvariantCulture);
-                    var offset = text.Length > Instant(text).Length ? TimeSpan.Parse(text.Substring(Instant(text).Length + 1).TrimStart('+'), CultureInfo.InvariantCulture) : TimeSpan.Zero;
-                    return new DateTimeOffset(utc.Add(offset), offset);
+                    var instant = Instant(text);
+                    var offset = text.Length > instant.Length ? TimeSpan.Parse(text.Substring(instant.Length + 1).TrimStart('+'), CultureInfo.InvariantCulture) : TimeSpan.Zero;
+                    return new DateTimeOffset(DateTime.Parse(instant, CultureInfo.InvariantCulture).Add(offset), offset);
                 case Kind.VarBinary:
                     return text != null ? Encoding.UTF8.GetBytes(text) : value;
                 default:
@@ -338,7 +338,8 @@ namespace SqlServerStandIn
 
         /// <summary>
         /// T-SQL to SQLite: Top n becomes a Limit at the end of its Select, IsNull becomes ifnull,
-        /// Convert, DateDiff and DateAdd functions whose first argument is a string, and in Create Table the identity and (max) forms go.
+        /// Convert, DateDiff and DateAdd functions whose first argument is a string, and in Create
+        /// Table the identity and (max) forms go.
         /// </summary>
         private static string Translate(List<string> tokens)
         {
