@@ -1,6 +1,5 @@
 using UMS.Common.SMS;
 using UMS.Data.Models.Absence;
-using static UMS.Data.Controllers.Absence.RetensionMessageService;
 using Microsoft.Data.SqlClient;
 using System;
 using System.Collections.Generic;
@@ -66,8 +65,8 @@ namespace UMS.Data.Controllers.Absence
             /// </summary>
             public override bool Equals(object obj)
             {
-                return obj is StudentSli sLI &&
-                       sli_id == sLI.sli_id;
+                return obj is StudentSli other &&
+                       sli_id == other.sli_id;
             }
 
             public override int GetHashCode()
@@ -291,7 +290,7 @@ Order By SLI_ID
                         new SqlParameter("MustHaveNoReason", HighAbsenceSettings.MustHaveNoReason)
                 };
 
-                System.Collections.Generic.IEnumerable<StudentSli> result = SqlHandler.ReadToModel(connection, sql, Sqlparameters, SqlHandler.CommandTimeout, sqlReader =>
+                IEnumerable<StudentSli> result = SqlHandler.ReadToModel(connection, sql, Sqlparameters, SqlHandler.CommandTimeout, sqlReader =>
                 {
                     return new StudentSli((int)sqlReader["sli_id"]);
                 });
@@ -328,7 +327,7 @@ Order By SLI_ID
                 // than sent as a parameter, so the resource must have a {0} placeholder. Any other
                 // literal braces in that SQL must be doubled, or Format throws.
                 sql = String.Format(sql, ContinuousAbsenceSettings.ContinuousDays);
-                System.Collections.Generic.IEnumerable<StudentSli> result = SqlHandler.ReadToModel(connection, sql, Sqlparameters, SqlHandler.CommandTimeout, sqlReader =>
+                IEnumerable<StudentSli> result = SqlHandler.ReadToModel(connection, sql, Sqlparameters, SqlHandler.CommandTimeout, sqlReader =>
                 {
                     return new StudentSli((int)sqlReader["sli_id"]);
                 });
