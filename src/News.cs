@@ -52,21 +52,21 @@ namespace UMS.Data.Controllers
             cmd.Parameters.Add(new SqlParameter{ParameterName = "@entityId", Value = entityId, SqlDbType = SqlDbType.Int});
             DataSet ds = await SqlHandler.FillDataSetAsync(cmd);
             var list = new List<NewsItem>();
-            foreach (DataRow ads_row in ds.Tables[0].Rows)
+            foreach (DataRow row in ds.Tables[0].Rows)
             {
                 
                 var item = new NewsItem()
                 {
-                    Title = ads_row["Title"].ToString(),
-                    Description = ads_row["Description"].ToString(),
-                    Link = ads_row["Link"].ToString(),
-                    ImageUrl = ads_row["ImageURL"].ToString(),
-                    LargePictureUrl = ads_row["LargePictureURL"].ToString(),                    
-                    Id = (int) ads_row["ID"],
-                    UmsAppNews = (bool) ads_row["UMSAppNews"],
-                    PublishStartDate = ads_row["PublishStartDate"].ToString(),
-                    PublishStartDateTime = (DateTime)ads_row["PublishStartDate"],
-                    PublishEndDateTime = ads_row["PublishEndDate"] as DateTime?
+                    Title = row["Title"].ToString(),
+                    Description = row["Description"].ToString(),
+                    Link = row["Link"].ToString(),
+                    ImageUrl = row["ImageURL"].ToString(),
+                    LargePictureUrl = row["LargePictureURL"].ToString(),                    
+                    Id = (int) row["ID"],
+                    UmsAppNews = (bool) row["UMSAppNews"],
+                    PublishStartDate = row["PublishStartDate"].ToString(),
+                    PublishStartDateTime = (DateTime)row["PublishStartDate"],
+                    PublishEndDateTime = row["PublishEndDate"] as DateTime?
                 };
                 // Only app-authored news with a non-zero id is checked for local picture files.
                 // Otherwise the URLs from the database are kept.
