@@ -186,7 +186,7 @@ namespace UMS.Data.Controllers
                     }
                 }
             }
-            return timetableList.ToList();
+            return timetableList;
         }
 
         /// <summary>
